@@ -473,7 +473,6 @@ public class AddEditPrinterDialog : Form
         txtPairingJson.Location = new Point(20, 110);
         txtPairingJson.Multiline = true;
         txtPairingJson.Name = "txtPairingJson";
-        txtPairingJson.PlaceholderText = "123456";
         txtPairingJson.ScrollBars = ScrollBars.Vertical;
         txtPairingJson.Size = new Size(410, 40);
         txtPairingJson.TabIndex = 3;

@@ -400,7 +400,6 @@ public class WelcomeDialog : Form
 
         txtServerUrl.Location = new Point(0, 72);
         txtServerUrl.Size = new Size(460, 25);
-        txtServerUrl.PlaceholderText = "https://api.soldevo.example.com";
         txtServerUrl.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
 
         lblServerUrlHint.Location = new Point(0, 100);

@@ -28,9 +28,9 @@ public class MultiPrinterSignalRService : IMultiPrinterSignalRService, IDisposab
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, PrintMode> _printerModeCache = new();
 
     // Events
-    public event EventHandler<(string instanceGuid, bool isConnected, string? message)>? PrinterConnectionStatusChanged;
-    public event EventHandler<(string instanceGuid, int queueCount)>? PrinterQueueCountChanged;
-    public event EventHandler<(string instanceGuid, Guid orderId, bool success, string message)>? PrintJobCompleted;
+    public event EventHandler<(string InstanceGuid, bool IsConnected, string? StatusMessage)>? PrinterConnectionStatusChanged;
+    public event EventHandler<(string InstanceGuid, int QueueCount)>? PrinterQueueCountChanged;
+    public event EventHandler<(string InstanceGuid, Guid JobId, bool Success, string? ErrorMessage)>? PrintJobCompleted;
     public event EventHandler<VersionCheckResult>? UpdateRequired;
     public event EventHandler<VersionCheckResult>? UpdateAvailable;
     /// <summary>Raised when the version-check configuration is unusable (e.g. placeholder

@@ -41,7 +41,7 @@ public class PairingService : IPairingService
     /// <param name="pairingCode">The pairing code displayed on the printer.</param>
     /// <param name="hubHostAndPort">The host and port of the SoldeVo hub.</param>
     /// <returns>A tuple containing the printer config and/or an error message.</returns>
-    public async Task<(PrinterConfigDto? config, string? error)> ConfirmPairingAsync(string pairingCode, string hubHostAndPort)
+    public async Task<(PrinterConfigDto? Identity, string? Error)> ConfirmPairingAsync(string pairingCode, string hubHostAndPort)
     {
         if (string.IsNullOrWhiteSpace(hubHostAndPort))
         {

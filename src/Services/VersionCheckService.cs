@@ -67,8 +67,8 @@ public class VersionCheckService : IVersionCheckService
             _logger.LogError(
                 "Version check aborted: the configured server address '{BaseUrl}' is not a valid http/https URL. " +
                 "This is a configuration error — fix the address in the settings.", baseUrl);
-            // ServerUnreachable is true here and for permanent 4xx responses, which marks
-            // configuration errors; the general failure path below leaves it false.
+            // IsConfigurationError is true here and for permanent 4xx responses; the general
+            // failure path below leaves it false.
             return new VersionCheckResult(
                 IsCompatible: true,   // not the printer's fault — don't hard-block
                 HasNewVersion: false,
@@ -77,7 +77,7 @@ public class VersionCheckService : IVersionCheckService
                 MinRequiredVersion: "0.0.0",
                 ReleaseNotesUrl: null,
                 ErrorMessage: $"Indirizzo server non valido: '{baseUrl}'. Correggilo nelle impostazioni.",
-                ServerUnreachable: true);
+                IsConfigurationError: true);
         }
 
         try
@@ -107,7 +107,7 @@ public class VersionCheckService : IVersionCheckService
                     MinRequiredVersion: "0.0.0",
                     ReleaseNotesUrl: null,
                     ErrorMessage: $"Indirizzo server non valido ({(int)response.StatusCode} su {url}). Correggilo nelle impostazioni.",
-                    ServerUnreachable: true);
+                    IsConfigurationError: true);
             }
 
             // Reached for 5xx, 408, 429 and any other non-success code. The HttpRequestException
@@ -157,13 +157,13 @@ public class VersionCheckService : IVersionCheckService
                 MinRequiredVersion: minRequired,
                 ReleaseNotesUrl: releaseNotes,
                 ErrorMessage: null,
-                ServerUnreachable: false);
+                IsConfigurationError: false);
         }
         catch (OperationCanceledException)
         {
             // Caller cancellation lands here. So does the 10-second HttpClient timeout, whose
             // TaskCanceledException derives from OperationCanceledException. Either way the result
-            // is compatible, without ServerUnreachable.
+            // is compatible, without IsConfigurationError.
             return new VersionCheckResult(true, false, _ownVersion, "unknown", "0.0.0", null, "Verifica versione annullata.", false);
         }
         catch (Exception ex)
@@ -180,7 +180,7 @@ public class VersionCheckService : IVersionCheckService
                 MinRequiredVersion: "0.0.0",
                 ReleaseNotesUrl: null,
                 ErrorMessage: $"Impossibile verificare la versione del server: {ex.Message}",
-                ServerUnreachable: false);
+                IsConfigurationError: false);
         }
     }
 
@@ -194,7 +194,7 @@ public class VersionCheckService : IVersionCheckService
         // Example: 404 and 410 give true; 408, 429 and every 5xx give false and are then rejected
         // by EnsureSuccessStatusCode.
         var code = (int)statusCode;
-        if (code == (int)HttpStatusCode.RequestTimeout || code == (int)HttpStatusCode.TooManyRequests)
+        if (code == (int)HttpStatusCode.RequestTimeout || code == 429)
             return false; // transient
         return code is >= 400 and < 500;
     }
