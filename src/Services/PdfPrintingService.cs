@@ -49,12 +49,13 @@ public class PdfPrintingService : IPdfPrintingService
                 return (false, "Il PDF non contiene pagine.");
             }
 
-            using var document = new PrintDocument { DocumentName = $"SoldeVo {jobId}" };
-            document.PrinterSettings.PrinterName = printerName;
-            if (!document.PrinterSettings.IsValid)
+            if (!PrinterSettings.InstalledPrinters.Cast<string>().Contains(printerName))
             {
                 return (false, $"Stampante '{printerName}' non trovata.");
             }
+
+            using var document = new PrintDocument { DocumentName = $"SoldeVo {jobId}" };
+            document.PrinterSettings.PrinterName = printerName;
 
             var size = FindPaperSize(document.PrinterSettings, paperSize);
             if (size != null)
@@ -119,7 +120,8 @@ public class PdfPrintingService : IPdfPrintingService
             return null;
         }
 
-        return settings.PaperSizes.Cast<PaperSize>().FirstOrDefault(p => p.Kind == wanted.Value.Kind)
+        // A printer that lists no sizes (a queue without a driver under Mono) gets the custom one.
+        return settings.PaperSizes?.Cast<PaperSize>().FirstOrDefault(p => p.Kind == wanted.Value.Kind)
             ?? new PaperSize(paperSize, wanted.Value.Width, wanted.Value.Height);
     }
 }
