@@ -353,6 +353,9 @@ public partial class PrinterDashboardForm : Form
                 break;
             }
         }
+
+        // The quick-print dropdown lists only printers with queued jobs, so it follows the count.
+        UpdateQuickPrintDropdown();
     }
 
     private void PrinterManager_PrintersListChanged(object? sender, EventArgs e)

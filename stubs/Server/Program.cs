@@ -22,11 +22,11 @@ var config = app.Configuration;
 var state = app.Services.GetRequiredService<ServerState>();
 var hub = app.Services.GetRequiredService<IHubContext<OrderHub>>();
 
-app.MapGet("/api/version", () => Results.Json(new
+app.MapGet("/api/version", (HttpRequest http) => Results.Json(new
 {
     version = config["server-version"] ?? "2.0.0",
     minPrinterVersion = config["min-printer-version"] ?? "1.0.0",
-    releaseNotesUrl = config["release-notes-url"] ?? "http://127.0.0.1/release-notes",
+    releaseNotesUrl = config["release-notes-url"] ?? $"{http.Scheme}://{http.Host}/release-notes",
 }));
 
 app.MapPost("/api/printers/confirm-pairing", (PairingRequest request, HttpRequest http) =>
@@ -94,7 +94,8 @@ app.MapPost("/admin/devices/{instanceGuid}/jobs", async (string instanceGuid, Jo
     byte[] data = request.Base64 != null ? Convert.FromBase64String(request.Base64) : Encoding.UTF8.GetBytes(request.Text ?? "");
     var jobId = request.JobId ?? Guid.NewGuid();
     var orderInfo = request.OrderInfo ?? $"Ordine {jobId.ToString()[..8]}";
-    device.Jobs[jobId] = new JobRecord { JobId = jobId, OrderInfo = orderInfo, Bytes = data.Length, Status = "Inviato" };
+    var job = device.Jobs.GetOrAdd(jobId, _ => new JobRecord { JobId = jobId, OrderInfo = orderInfo, Bytes = data.Length, Status = "Inviato" });
+    job.Sent++;
 
     if (request.Legacy)
     {
@@ -104,7 +105,7 @@ app.MapPost("/admin/devices/{instanceGuid}/jobs", async (string instanceGuid, Jo
     {
         await hub.Clients.Group(instanceGuid).SendAsync("PrintJob", instanceGuid, jobId, data, orderInfo);
     }
-    return Results.Json(device.Jobs[jobId]);
+    return Results.Json(job);
 });
 
 app.Run();
@@ -144,6 +145,7 @@ public class JobRecord
     public int Bytes { get; set; }
     public string Status { get; set; } = "";
     public string? ErrorMessage { get; set; }
+    public int Sent { get; set; }
     public int Reports { get; set; }
 }
 
