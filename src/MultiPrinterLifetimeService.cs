@@ -657,14 +657,20 @@ public class MultiPrinterLifetimeService : IHostedService
     private void OnStopping()
     {
         _logger.LogInformation("Application stopping...");
-        // Runs on the stopping notification; once this clears _notifyIcon, the teardown posted by
-        // StopAsync skips the icon.
-        if (_notifyIcon != null)
+        // Runs on the stopping notification, which may come from any thread (Ctrl+C, the host), so
+        // the icon is removed on the UI thread; once this clears _notifyIcon, the teardown posted
+        // by StopAsync skips the icon.
+        SendOrPostCallback removeIcon = _ =>
         {
-            _notifyIcon.Visible = false;
-            _notifyIcon.Dispose();
-            _notifyIcon = null;
-        }
+            if (_notifyIcon != null)
+            {
+                _notifyIcon.Visible = false;
+                _notifyIcon.Dispose();
+                _notifyIcon = null;
+            }
+        };
+        if (_uiContext != null) _uiContext.Post(removeIcon, null);
+        else removeIcon(null);
     }
 
     private void OnStopped()
