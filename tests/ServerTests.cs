@@ -62,6 +62,47 @@ public class ServerTests
     }
 
     [Fact]
+    public void EditDisableEnableAndRemoveAreSavedAndConnectionsFollow()
+    {
+        using var server = new ServerStandIn();
+        using var app = new App(server.BaseUrl);
+        var printer = Pair(server, app, "Immediate", "Termica");
+        int Connections() => server.Device(printer.InstanceGuid!).GetProperty("connections").GetArrayLength();
+
+        app.Printers.SetPrinterEnabled(printer.Id, false);
+        TestSupport.WaitUntil(() => Connections() == 0);
+        Assert.False(app.Settings.LoadSettings().Printers.Single().IsEnabled);
+
+        app.Printers.SetPrinterEnabled(printer.Id, true);
+        TestSupport.WaitUntil(() => Connections() == 1 && app.Printers.GetPrinterStatus(printer.Id) == PrinterStatus.Connected);
+
+        app.Printers.UpdatePrinter(new PrinterConfiguration
+        {
+            Id = printer.Id, Name = "Cassa", InstanceGuid = printer.InstanceGuid, WindowsPrinterName = "Termica",
+        });
+        Assert.Equal("Cassa", app.Settings.LoadSettings().Printers.Single().Name);
+
+        app.Printers.RemovePrinter(printer.Id);
+        TestSupport.WaitUntil(() => Connections() == 0);
+        Assert.Empty(app.Settings.LoadSettings().Printers);
+    }
+
+    [Fact]
+    public void DisablingThePrinterWhileTheHubIsUnreachableStopsTheRetries()
+    {
+        using var app = new App($"http://127.0.0.1:{TestSupport.FreePort()}");
+        var printer = new PrinterConfiguration { Name = "Cucina", InstanceGuid = "g-1", WindowsPrinterName = "Termica" };
+        app.Printers.AddPrinter(printer);
+        TestSupport.WaitUntil(() => app.Printers.GetPrinterStatus(printer.Id) == PrinterStatus.Error);
+
+        // The pending retry is cancelled inside the list-changed handler, which must not throw.
+        app.Printers.SetPrinterEnabled(printer.Id, false);
+        Thread.Sleep(1000);
+
+        Assert.Equal(PrinterStatus.Disabled, app.Printers.GetPrinterStatus(printer.Id));
+    }
+
+    [Fact]
     public void EscPosJobIsPrintedOnceAndReported()
     {
         using var server = new ServerStandIn();

@@ -140,12 +140,10 @@ internal sealed class App : IDisposable
     public MultiPrinterSignalRService SignalR { get; }
     public Printing.RawPrinter RawPrinter { get; } = new(NullLogger<Printing.RawPrinter>.Instance);
 
-    public App(string? hubUrl = null)
+    /// <summary>Printers given here are in the settings file before the services start.</summary>
+    public App(string? hubUrl = null, params Models.PrinterConfiguration[] printers)
     {
-        if (hubUrl != null)
-        {
-            Settings.SaveSettings(new Models.AppSettings { HubHostAndPort = hubUrl });
-        }
+        Settings.SaveSettings(new Models.AppSettings { HubHostAndPort = hubUrl, Printers = printers.ToList() });
         Printers = new PrinterManager(Settings, NullLogger<PrinterManager>.Instance);
         Ledger = new PrintJobLedger(NullLogger<PrintJobLedger>.Instance, Settings);
         SignalR = new MultiPrinterSignalRService(

@@ -726,7 +726,16 @@ public class MultiPrinterSignalRService : IMultiPrinterSignalRService, IDisposab
         if (printers.Count > 0 && !_isRunning)
         {
             _logger.LogInformation("Printer list changed with {Count} enabled printers, starting SignalR connection", printers.Count);
-            await StartAsync();
+            try
+            {
+                await StartAsync();
+            }
+            catch (OperationCanceledException)
+            {
+                // A stop while the hub is still unreachable cancels the pending retry; in this
+                // async void handler it would otherwise escape to the caller's thread.
+                _logger.LogInformation("SignalR connection attempts cancelled.");
+            }
         }
         // Disconnect if no enabled printers
         else if (printers.Count == 0 && _isRunning)
