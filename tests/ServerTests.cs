@@ -173,6 +173,24 @@ public class ServerTests
     }
 
     [Fact]
+    public async Task ReportsBufferedWhileDisconnectedAreReplayedOnReconnect()
+    {
+        using var server = new ServerStandIn();
+        using var app = new App(server.BaseUrl);
+        var printer = Pair(server, app, "OnDemandWindows", "Termica");
+        var jobId = Guid.NewGuid();
+        SendJob(server, printer, new { jobId, text = "in coda" });
+        TestSupport.WaitUntil(() => app.Printers.GetPrinterQueueCount(printer.Id) == 1);
+
+        app.Ledger.BufferStatusReport(jobId, false, "Carta esaurita");
+        await app.SignalR.RestartAsync();
+
+        TestSupport.WaitUntil(() => Job(server, printer, jobId).GetProperty("status").GetString() == "Fallito");
+        Assert.Equal("Carta esaurita", Job(server, printer, jobId).GetProperty("errorMessage").GetString());
+        Assert.Equal(0, app.Ledger.PendingReportCount);
+    }
+
+    [Fact]
     public async Task VersionGatesRaiseTheirEvents()
     {
         var own = VersionCheckService.CurrentVersion;
