@@ -1,7 +1,8 @@
 /*
  * Runs a Windows Forms tray UI on its own STA thread alongside the host, and starts the printer
- * real-time connections once that UI exists. StartAsync launches the UI thread, which builds the
- * dashboard, context menu and tray icon and captures its synchronization context in _uiContext. A
+ * real-time connections once that UI exists. StartAsync launches the UI thread, which shows the
+ * welcome dialog on the first run, then builds the dashboard, context menu and tray icon and
+ * captures its synchronization context in _uiContext. A
  * background task waits on _uiThreadReady and only then starts the connection service. Events from
  * the printer manager and the connection service are marshalled through _uiContext to refresh the
  * tray icon, the menu's printer list and the dashboard log. StopAsync stops the connections,
@@ -92,6 +93,23 @@ public class MultiPrinterLifetimeService : IHostedService
                 WindowsFormsSynchronizationContext.AutoInstall = false;
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 _logger.LogInformation("WindowsFormsSynchronizationContext set for UI thread.");
+
+                // First run (no settings file yet): the welcome dialog is shown here, so that it
+                // and every later form live on this one UI thread; closing it without completing
+                // it ends the program.
+                if (!_serviceProvider.GetRequiredService<ISettingsService>().SettingsFileExists())
+                {
+                    using var welcome = ActivatorUtilities.CreateInstance<WelcomeDialog>(_serviceProvider);
+                    // A stop meanwhile (Ctrl+C) closes the dialog, so this thread ends with the host.
+                    var welcomeContext = SynchronizationContext.Current;
+                    using var closeOnStop = _appLifetime.ApplicationStopping.Register(() => welcomeContext.Post(_ => welcome.Close(), null));
+                    if (welcome.ShowDialog() != DialogResult.OK)
+                    {
+                        _logger.LogInformation("Welcome dialog closed without completing setup. Stopping application.");
+                        _appLifetime.StopApplication();
+                        return;
+                    }
+                }
 
                 InitializeMainUI();
 

@@ -2,6 +2,8 @@
  * Start, first run (fresh install and import of old profiles) and the settings dialog.
  */
 using System.Diagnostics;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting.Internal;
 using Microsoft.Extensions.Logging.Abstractions;
 using SoldeVo.WindowsPrinterService.Forms;
 using SoldeVo.WindowsPrinterService.Models;
@@ -46,6 +48,29 @@ public class FirstRunTests
         settings.SaveSettings(new AppSettings { HubHostAndPort = "http://127.0.0.1:9" });
         var secondRun = RunUntilLogged(settings, "No enabled printers configured");
         Assert.Contains("Main UI and tray icon initialized", secondRun);
+    }
+
+    [Fact]
+    public void FirstRunShowsWelcomeFromTheUiServiceAndClosingItStopsTheProgram()
+    {
+        using var app = new App();
+        File.Delete(app.Settings.SettingsFilePath);
+        var services = new ServiceCollection()
+            .AddSingleton<ISettingsService>(app.Settings)
+            .AddSingleton<IPrinterManager>(app.Printers)
+            .AddSingleton<IMigrationService>(new MigrationService(app.Settings, NullLogger<MigrationService>.Instance))
+            .BuildServiceProvider();
+        var lifetime = new ApplicationLifetime(NullLogger<ApplicationLifetime>.Instance);
+        var service = new MultiPrinterLifetimeService(NullLogger<MultiPrinterLifetimeService>.Instance, lifetime, services, app.Printers, app.SignalR);
+
+        service.StartAsync(CancellationToken.None).Wait();
+        WelcomeDialog? welcome = null;
+        TestSupport.WaitUntil(() => (welcome = Application.OpenForms.OfType<WelcomeDialog>().FirstOrDefault()) is { IsHandleCreated: true, Visible: true });
+        // Shown by the service (on its UI thread, which is blocked in the dialog), not by Program.Main.
+        welcome!.Invoke(new Action(welcome.Close));
+
+        TestSupport.WaitUntil(() => lifetime.ApplicationStopping.IsCancellationRequested);
+        Assert.False(app.Settings.SettingsFileExists());
     }
 
     private static (WelcomeDialog Dialog, SettingsService Settings, PrinterManager Printers) Welcome()
