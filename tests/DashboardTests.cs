@@ -62,6 +62,40 @@ public class DashboardTests
     }
 
     [Fact]
+    public void VersionBannersReachADashboardThatWasNeverShown()
+    {
+        using var newer = new ServerStandIn("--server-version", "999.0.0");
+        using var app = new App(newer.BaseUrl);
+        using var dashboard = new PrinterDashboardForm(app.Printers, new PairingService(NullLogger<PairingService>.Instance),
+            app.SignalR, app.RawPrinter, new ServiceCollection().BuildServiceProvider());
+
+        // Both events come from the connection side, off the UI thread, before the form is shown.
+        Task.Run(() => app.SignalR.StartAsync()).Wait();
+        app.Printers.UpdateHubUrl(newer.BaseUrl + "/sbagliato");
+        Task.Run(() => app.SignalR.StartAsync()).Wait();
+
+        var update = TestSupport.Get<Label>(dashboard, "_lblUpdateMessage");
+        var configError = TestSupport.Get<Label>(dashboard, "_lblConfigErrorMessage");
+        TestSupport.WaitUntil(() =>
+        {
+            Application.DoEvents();
+            return update.Text.Contains("v999.0.0") && configError.Text.Contains("404");
+        });
+    }
+
+    [Fact]
+    public void PairingRefusesPastedJsonWhoseCodeIsNotText()
+    {
+        using var app = new App("http://127.0.0.1:9");
+        using var dialog = new AddEditPrinterDialog(app.Printers, new PairingService(NullLogger<PairingService>.Instance), app.RawPrinter, null);
+        TestSupport.Get<TextBox>(dialog, "txtPairingJson").Text = "{\"pairingCode\":123456}";
+
+        TestSupport.Call(dialog, "btnPair_Click", null, EventArgs.Empty);
+
+        Assert.Equal("Formato JSON non valido.", TestSupport.Get<Label>(dialog, "lblPairingError").Text);
+    }
+
+    [Fact]
     public void TrayOpensLogsFolderThroughExplorerAndExits()
     {
         using var app = new App("http://127.0.0.1:9");

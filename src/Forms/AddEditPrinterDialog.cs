@@ -162,7 +162,7 @@ public class AddEditPrinterDialog : Form
         {
             try
             {
-                var json = JsonDocument.Parse(input);
+                using var json = JsonDocument.Parse(input);
                 var root = json.RootElement;
                 // Both properties are optional here. A JSON object without pairingCode leaves code
                 // null and is rejected by the missing-code check below.
@@ -171,7 +171,9 @@ public class AddEditPrinterDialog : Form
                 if (root.TryGetProperty("apiBaseUrl", out var url))
                     apiBaseUrl = url.GetString();
             }
-            catch (JsonException)
+            // GetString throws InvalidOperationException for a value that is not a string, such as
+            // a code pasted as a number; that is refused like malformed JSON.
+            catch (Exception ex) when (ex is JsonException or InvalidOperationException)
             {
                 lblPairingError.Text = "Formato JSON non valido.";
                 return;

@@ -91,6 +91,10 @@ public partial class PrinterDashboardForm : Form
         BuildUpdateBanner();
         BuildConfigErrorBanner();
 
+        // The handle is created here, on the UI thread, so that events from other threads can be
+        // posted to the form with BeginInvoke even before it is first shown.
+        CreateHandle();
+
         // Subscribe to service events
         _printerManager.PrinterStatusChanged += PrinterManager_PrinterStatusChanged;
         _printerManager.PrinterQueueChanged += PrinterManager_PrinterQueueChanged;
