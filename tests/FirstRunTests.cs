@@ -117,6 +117,13 @@ public class FirstRunTests
         var profiles = migration.DiscoverLegacyProfiles().OrderBy(p => p.ProfileName).ToList();
         // No WMI here: the scan reports that it could not tell, and the import goes on.
         Assert.Equal(LegacyInstanceCheckResult.DetectionFailed, migration.CheckForRunningLegacyInstance());
+
+        // A settings file that cannot be written leaves the old profiles where they were.
+        Directory.CreateDirectory(settings.SettingsFilePath);
+        Assert.ThrowsAny<Exception>(() => migration.MigrateFromLegacyProfiles(profiles));
+        Assert.Equal(2, migration.DiscoverLegacyProfiles().Count);
+        Directory.Delete(settings.SettingsFilePath);
+
         var result = migration.MigrateFromLegacyProfiles(profiles);
         printers.ReloadSettings();
 

@@ -280,18 +280,28 @@ public class WelcomeDialog : Form
             AutoStartEnabled = chkAutoStart.Checked,
             Printers = new List<PrinterConfiguration>(),
         };
-        // The save happens before ReloadSettings is called below, so the reload runs after the new
-        // settings are written.
-        _settingsService.SaveSettings(settings);
-
-        // Set up auto-start
-        if (chkAutoStart.Checked)
+        try
         {
-            StartupManager.SetAutoStart(true);
-        }
+            // The save happens before ReloadSettings is called below, so the reload runs after the new
+            // settings are written.
+            _settingsService.SaveSettings(settings);
 
-        // Reload printer manager with new settings
-        _printerManager.ReloadSettings();
+            // Set up auto-start
+            if (chkAutoStart.Checked)
+            {
+                StartupManager.SetAutoStart(true);
+            }
+
+            // Reload printer manager with new settings
+            _printerManager.ReloadSettings();
+        }
+        catch (Exception ex)
+        {
+            // A failed save or reload keeps the dialog open, as on the migrate path.
+            lblStatus.ForeColor = Color.Red;
+            lblStatus.Text = $"Errore: {ex.Message}";
+            return;
+        }
 
         DialogResult = DialogResult.OK;
         Close();

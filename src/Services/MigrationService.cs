@@ -4,7 +4,7 @@
  * whether an old instance is still running, and the migration takes the chosen profiles plus a
  * flag saying the user continued past a detection. Migration picks one server address for all
  * printers and builds one printer entry per profile, each with a fresh Id. Only when at least one
- * printer results does it move the profiles folder aside, delete old startup shortcuts and save.
+ * printer results does it save, then move the profiles folder aside and delete old startup shortcuts.
  * Read, archive and shortcut failures are logged and collected as warnings rather than stopping
  * the run.
  */
@@ -205,7 +205,7 @@ namespace SoldeVo.WindowsPrinterService.Services
 
         /// <summary>
         /// Builds result.Settings from the given profiles and, only when at least one printer was
-        /// produced, archives the old directory, removes old shortcuts and saves. An empty list
+        /// produced, saves, then archives the old directory and removes old shortcuts. An empty list
         /// returns Success false with one Italian warning and touches nothing on disk.
         /// </summary>
         public MigrationResult MigrateFromLegacyProfiles(List<ProfileSettings> profilesToMigrate, bool legacyInstanceOverrideAcknowledged = false)
@@ -302,14 +302,17 @@ namespace SoldeVo.WindowsPrinterService.Services
                 // Only archive legacy data once migration actually produced something to save - if there is
                 // nothing to migrate, the old install must stay completely untouched so the system is not left
                 // in a no-man's-land (no legacy data, no new data).
+                // Save the new configuration first, so a save that throws leaves the legacy data in place.
+                _settingsService.SaveSettings(result.Settings);
+
                 try
                 {
                     ArchiveLegacyProfiles();
                 }
                 catch (Exception ex)
                 {
-                    // Archiving and shortcut removal each fail independently into warnings; the
-                    // save below still runs either way.
+                    // Archiving and shortcut removal each fail independently into warnings, after
+                    // the save.
                     result.Warnings.Add($"Impossibile archiviare i profili della versione precedente: {ex.Message}");
                     _logger.LogError(ex, "Failed to archive legacy profiles");
                 }
@@ -324,9 +327,6 @@ namespace SoldeVo.WindowsPrinterService.Services
                     result.Warnings.Add($"Impossibile rimuovere i collegamenti di avvio della versione precedente: {ex.Message}");
                     _logger.LogError(ex, "Failed to remove legacy startup shortcuts");
                 }
-
-                // Save the new configuration
-                _settingsService.SaveSettings(result.Settings);
 
                 _logger.LogInformation("Migration complete: {Count} printers migrated", result.Settings.Printers.Count);
                 // Success reflects that the save was reached, even if archiving or shortcut
