@@ -132,6 +132,8 @@ public class MultiPrinterSignalRService : IMultiPrinterSignalRService, IDisposab
             _isRunning = true;
         }
 
+        // The source of the previous run, already cancelled by StopAsync, is released first.
+        _reconnectCts?.Dispose();
         _reconnectCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
         // Initialize queues for each printer
@@ -225,6 +227,12 @@ public class MultiPrinterSignalRService : IMultiPrinterSignalRService, IDisposab
             {
                 _printerManager.UpdatePrinterStatus(printer.InstanceGuid, PrinterStatus.Connecting);
             }
+        }
+
+        // A retry replaces the connection that failed or closed, so that one is disposed first.
+        if (_hubConnection != null)
+        {
+            await _hubConnection.DisposeAsync();
         }
 
         _hubConnection = new HubConnectionBuilder()
@@ -321,8 +329,10 @@ public class MultiPrinterSignalRService : IMultiPrinterSignalRService, IDisposab
 
             if (_isRunning && !cancellationToken.IsCancellationRequested)
             {
-                await Task.Delay(10000, cancellationToken);
-                if (_isRunning)
+                // A stop cancels the wait. WhenAny does not throw on the cancelled delay, so
+                // StartAsync returns to its caller instead of throwing, and no retry follows.
+                await Task.WhenAny(Task.Delay(10000, cancellationToken));
+                if (_isRunning && !cancellationToken.IsCancellationRequested)
                 {
                     await ConnectAsync(cancellationToken);
                 }
@@ -602,6 +612,11 @@ public class MultiPrinterSignalRService : IMultiPrinterSignalRService, IDisposab
             _logger.LogWarning("Received legacy print job, routing to first printer {Name}", firstPrinter.Name);
             await HandlePrintJobAsync(firstPrinter.InstanceGuid, orderId, printData, orderInfo);
         }
+        else
+        {
+            _logger.LogWarning("Received legacy print job {OrderId}, but the first enabled printer is missing or has no GUID", orderId);
+            await ReportPrintJobStatusAsync(orderId, false, "No first enabled printer with a GUID on this companion.");
+        }
     }
 
     /// <summary>
@@ -726,16 +741,7 @@ public class MultiPrinterSignalRService : IMultiPrinterSignalRService, IDisposab
         if (printers.Count > 0 && !_isRunning)
         {
             _logger.LogInformation("Printer list changed with {Count} enabled printers, starting SignalR connection", printers.Count);
-            try
-            {
-                await StartAsync();
-            }
-            catch (OperationCanceledException)
-            {
-                // A stop while the hub is still unreachable cancels the pending retry; in this
-                // async void handler it would otherwise escape to the caller's thread.
-                _logger.LogInformation("SignalR connection attempts cancelled.");
-            }
+            await StartAsync();
         }
         // Disconnect if no enabled printers
         else if (printers.Count == 0 && _isRunning)
