@@ -190,7 +190,9 @@ public class PrinterManager : IPrinterManager
         if (printer != null)
         {
             _logger.LogInformation("Printer {Name} enabled: {Enabled}", printer.Name, enabled);
-            PrinterStatusChanged?.Invoke(this, new PrinterStatusEventArgs(printerId, _printerStatuses[printerId]));
+            // The status set above is announced without reading the map again, where a removal
+            // meanwhile would leave no entry.
+            PrinterStatusChanged?.Invoke(this, new PrinterStatusEventArgs(printerId, enabled ? PrinterStatus.Disconnected : PrinterStatus.Disabled));
             PrintersListChanged?.Invoke(this, EventArgs.Empty);
         }
     }
@@ -209,25 +211,32 @@ public class PrinterManager : IPrinterManager
     public void UpdatePrinterStatus(string instanceGuid, PrinterStatus status, string? message = null)
     {
         PrinterConfiguration? printer = null;
+        var newStatus = status;
+        // The printer is looked up, checked and its status stored under one lock, so a printer
+        // disabled or removed meanwhile on another thread is never written from a stale lookup.
         lock (_settingsLock)
         {
             // An InstanceGuid that matches no printer is ignored silently, with no event.
             printer = _settings.Printers.FirstOrDefault(p => p.InstanceGuid == instanceGuid);
+
+            if (printer != null)
+            {
+                // Don't allow overriding Disabled status with Connected
+                if (!printer.IsEnabled && status == PrinterStatus.Connected)
+                {
+                    _logger.LogDebug("Ignoring Connected status for disabled printer {Name}", printer.Name);
+                    return;
+                }
+
+                // A disabled printer that reports Error, for example, is stored and announced as
+                // Disabled. Connected was already returned early above, with no event.
+                newStatus = printer.IsEnabled ? status : PrinterStatus.Disabled;
+                _printerStatuses[printer.Id] = newStatus;
+            }
         }
 
         if (printer != null)
         {
-            // Don't allow overriding Disabled status with Connected
-            if (!printer.IsEnabled && status == PrinterStatus.Connected)
-            {
-                _logger.LogDebug("Ignoring Connected status for disabled printer {Name}", printer.Name);
-                return;
-            }
-
-            // A disabled printer that reports Error, for example, is stored and announced as
-            // Disabled. Connected was already returned early above, with no event.
-            var newStatus = printer.IsEnabled ? status : PrinterStatus.Disabled;
-            _printerStatuses[printer.Id] = newStatus;
             _logger.LogDebug("Printer {Name} status changed to {Status}", printer.Name, newStatus);
             PrinterStatusChanged?.Invoke(this, new PrinterStatusEventArgs(printer.Id, newStatus, message));
         }
@@ -236,17 +245,22 @@ public class PrinterManager : IPrinterManager
     public void UpdatePrinterStatusById(string printerId, PrinterStatus status, string? message = null)
     {
         PrinterConfiguration? printer = null;
+        var newStatus = status;
         lock (_settingsLock)
         {
             printer = _settings.Printers.FirstOrDefault(p => p.Id == printerId);
+
+            // There is no early return here, so a disabled printer reported as Connected is stored
+            // as Disabled and still raises PrinterStatusChanged. Stored under the lock, as above.
+            if (printer != null)
+            {
+                newStatus = printer.IsEnabled ? status : PrinterStatus.Disabled;
+                _printerStatuses[printer.Id] = newStatus;
+            }
         }
 
         if (printer != null)
         {
-            // There is no early return here, so a disabled printer reported as Connected is stored
-            // as Disabled and still raises PrinterStatusChanged.
-            var newStatus = printer.IsEnabled ? status : PrinterStatus.Disabled;
-            _printerStatuses[printer.Id] = newStatus;
             _logger.LogDebug("Printer {Name} status changed to {Status} (by ID)", printer.Name, newStatus);
             PrinterStatusChanged?.Invoke(this, new PrinterStatusEventArgs(printer.Id, newStatus, message));
         }
@@ -258,12 +272,13 @@ public class PrinterManager : IPrinterManager
         lock (_settingsLock)
         {
             printer = _settings.Printers.FirstOrDefault(p => p.InstanceGuid == instanceGuid);
+            // The reported count is stored as given, with no clamping, under the lock, so a printer
+            // removed meanwhile does not get its count back.
+            if (printer != null) _printerQueueCounts[printer.Id] = count;
         }
 
         if (printer != null)
         {
-            // The reported count is stored as given, with no clamping.
-            _printerQueueCounts[printer.Id] = count;
             PrinterQueueChanged?.Invoke(this, new PrinterQueueEventArgs(printer.Id, count));
         }
     }
@@ -324,8 +339,8 @@ public class PrinterManager : IPrinterManager
     {
         lock (_settingsLock)
         {
-            // Printers whose Ids are already known keep their current status and count, even if
-            // IsEnabled differs in the reloaded file.
+            // Printers whose Ids are already known keep their current status and count, except that
+            // one disabled in the reloaded file is recorded as Disabled.
             _settings = _settingsService.LoadSettings();
 
             // Reinitialize statuses for any new printers and clean up removed ones
@@ -335,6 +350,10 @@ public class PrinterManager : IPrinterManager
                 {
                     _printerStatuses[printer.Id] = printer.IsEnabled ? PrinterStatus.Disconnected : PrinterStatus.Disabled;
                     _printerQueueCounts[printer.Id] = 0;
+                }
+                else if (!printer.IsEnabled)
+                {
+                    _printerStatuses[printer.Id] = PrinterStatus.Disabled;
                 }
             }
 

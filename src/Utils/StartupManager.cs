@@ -188,7 +188,9 @@ namespace SoldeVo.WindowsPrinterService.Utils
                     {
                         // The COM objects are released before CoUninitialize so that none outlives
                         // the apartment initialization made above.
-                        if (persistFileForShortcut != null) Marshal.ReleaseComObject(persistFileForShortcut);
+                        // The file-persistence cast returns the same wrapper as the link, which is
+                        // released once, below.
+                        if (persistFileForShortcut != null && !ReferenceEquals(persistFileForShortcut, shellLinkNative)) Marshal.ReleaseComObject(persistFileForShortcut);
                         if (shellLinkNative != null) Marshal.ReleaseComObject(shellLinkNative); // Ensure release
                         PInvoke.CoUninitialize();
                     }
@@ -279,7 +281,9 @@ namespace SoldeVo.WindowsPrinterService.Utils
             {
                 // RCW objects (shellLinkNative, persistFileForShortcut)
                 // will be released by the GC, but explicit release is better.
-                if (persistFileForShortcut != null) Marshal.ReleaseComObject(persistFileForShortcut);
+                // The file-persistence cast returns the same wrapper as the link, which is released
+                // once, below.
+                if (persistFileForShortcut != null && !ReferenceEquals(persistFileForShortcut, shellLinkNative)) Marshal.ReleaseComObject(persistFileForShortcut);
                 if (shellLinkNative != null) Marshal.ReleaseComObject(shellLinkNative); // Ensure release
                 // This runs even when an exception propagates, balancing the successful
                 // CoInitializeEx at the top of the method.
