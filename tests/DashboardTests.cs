@@ -1,6 +1,7 @@
 /*
- * The dashboard's printer list, header state and activity log, and the tray's logs folder and
- * exit, through the program's own forms and lifetime service.
+ * The dashboard's printer list, header state, version banners and activity log, the pairing input
+ * of the add-printer dialog, and the tray's logs folder and exit, through the program's own forms
+ * and lifetime service.
  */
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting.Internal;
