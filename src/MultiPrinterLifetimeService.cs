@@ -530,15 +530,15 @@ public class MultiPrinterLifetimeService : IHostedService
         }
     }
 
-    private void OnPrintJobCompleted(object? sender, (string InstanceGuid, Guid OrderId, bool Success, string Error) e)
+    private void OnPrintJobCompleted(object? sender, (string InstanceGuid, Guid JobId, bool Success, string? ErrorMessage) e)
     {
         var printer = _printerManager.GetPrinterByInstanceGuid(e.InstanceGuid);
         // Falls back to the raw instance identifier when no configured printer matches, so the log
         // and the balloon still name a source.
         var printerName = printer?.Name ?? e.InstanceGuid;
-        var statusText = e.Success ? "Stampa completata" : $"Stampa fallita: {e.Error}";
+        var statusText = e.Success ? "Stampa completata" : $"Stampa fallita: {e.ErrorMessage}";
 
-        _logger.LogInformation("Print job {OrderId} for {Printer}: {Status}", e.OrderId, printerName, statusText);
+        _logger.LogInformation("Print job {JobId} for {Printer}: {Status}", e.JobId, printerName, statusText);
 
         // Log history in dashboard (via UI thread)
         if (_dashboardForm != null && !_dashboardForm.IsDisposed && _uiContext != null)
@@ -561,7 +561,7 @@ public class MultiPrinterLifetimeService : IHostedService
             // appear only in the log and the dashboard.
             _uiContext?.Post(_ =>
             {
-                _notifyIcon?.ShowBalloonTip(3000, "Errore Stampa", $"{printerName}: {e.Error}", ToolTipIcon.Error);
+                _notifyIcon?.ShowBalloonTip(3000, "Errore Stampa", $"{printerName}: {e.ErrorMessage}", ToolTipIcon.Error);
             }, null);
         }
 

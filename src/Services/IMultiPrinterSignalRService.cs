@@ -58,7 +58,7 @@ public interface IMultiPrinterSignalRService
 
     /// <summary>
     /// Event raised when a print job is rejected because this build is below the server's
-    /// MinPlayerVersion. The orchestrator should treat this as a terminal update-required
+    /// minPrinterVersion. The orchestrator should treat this as a terminal update-required
     /// state — show a modal and tear down all connections.
     /// </summary>
     event EventHandler<VersionCheckResult>? UpdateRequired;
@@ -71,7 +71,7 @@ public interface IMultiPrinterSignalRService
 
     /// <summary>
     /// Raised when the version floor could not be determined because the server reported a
-    /// non-numeric MinPlayerVersion (a config error). UI surfaces it as attention, distinct
+    /// non-numeric minPrinterVersion (a config error). UI surfaces it as attention, distinct
     /// from the "server unreachable" state. Connections are left running.
     /// </summary>
     event EventHandler<VersionCheckResult>? VersionCheckConfigurationError;

@@ -23,7 +23,7 @@ public class MultiPrinterSignalRService : IMultiPrinterSignalRService, IDisposab
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Collections.Concurrent.ConcurrentQueue<(Guid orderId, byte[] printData, string orderInfo)>> _printerQueues = new();
 
     // Cache of print mode per instance guid, populated at registration time from the
-    // hub-resolved per-device label format. Used to dispatch an incoming job to the
+    // per-device print mode that the server resolves. Used to dispatch an incoming job to the
     // right queue without waiting for a round-trip to the hub on each delivery.
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, PrintMode> _printerModeCache = new();
 

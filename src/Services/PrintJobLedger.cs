@@ -16,7 +16,7 @@ using Microsoft.Extensions.Logging;
 namespace SoldeVo.WindowsPrinterService.Services;
 
 /// <summary>
-/// One buffered <c>ReportPrintStatus</c> for a queue entry whose delivery did not succeed.
+/// One buffered <c>ReportPrintJobStatus</c> for a queue entry whose delivery did not succeed.
 /// </summary>
 public class PendingStatusReport
 {
