@@ -32,12 +32,12 @@ public static class ServerUrlResolver
     private static Uri GetServerRoot(Uri baseUri)
     {
         string path = baseUri.AbsolutePath.TrimEnd('/');
-        int apiIndex = path.LastIndexOf('/');
-        string lastSegment = apiIndex >= 0 ? path[(apiIndex + 1)..] : path;
+        int lastSlashIndex = path.LastIndexOf('/');
+        string lastSegment = lastSlashIndex >= 0 ? path[(lastSlashIndex + 1)..] : path;
 
         if (String.Equals(lastSegment, ApiSegment, StringComparison.OrdinalIgnoreCase))
         {
-            path = apiIndex >= 0 ? path[..apiIndex] : string.Empty;
+            path = lastSlashIndex >= 0 ? path[..lastSlashIndex] : string.Empty;
         }
 
         return new UriBuilder(baseUri) { Path = path + '/', Query = string.Empty, Fragment = string.Empty }.Uri;
