@@ -658,8 +658,8 @@ public class MultiPrinterLifetimeService : IHostedService
     /// </summary>
     private static string ReadOwnVersion()
     {
-        var asm = System.Reflection.Assembly.GetEntryAssembly();
-        var informationalVersion = asm?.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+        var asm = Assembly.GetEntryAssembly();
+        var informationalVersion = asm?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         if (!string.IsNullOrEmpty(informationalVersion))
         {
             // InformationalVersion may contain build metadata like "2.19.0+a1b2c3d"; strip it
@@ -668,7 +668,7 @@ public class MultiPrinterLifetimeService : IHostedService
             // first character; "1.4.2+build7" becomes "1.4.2".
             return plusIndex > 0 ? informationalVersion[..plusIndex] : informationalVersion;
         }
-        var version = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version;
+        var version = asm?.GetName().Version;
         return version is null ? "?" : $"{version.Major}.{version.Minor}.{version.Build}";
     }
 

@@ -85,8 +85,7 @@ public partial class PrinterDashboardForm : Form
         // InitializeComponent must run first: the banner builders add to Controls, and the event
         // handlers touch labels and lists it creates.
         InitializeComponent();
-        var version = ReadOwnVersion();
-        Text = $"SoldeVo Printer v{version}";
+        Text = $"SoldeVo Printer v{ReadOwnVersion()}";
 
         BuildUpdateBanner();
         BuildConfigErrorBanner();

@@ -18,9 +18,7 @@ public static class SslConfiguration
     {
         // A fresh handler is returned on every call and the caller owns it, as CheckAsync does by
         // disposing it with using.
-        var handler = new HttpClientHandler();
-
-        return handler;
+        return new HttpClientHandler();
     }
 
     /// <summary>

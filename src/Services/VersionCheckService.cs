@@ -201,8 +201,8 @@ public class VersionCheckService : IVersionCheckService
 
     private static string ReadOwnVersion()
     {
-        var entry = System.Reflection.Assembly.GetEntryAssembly();
-        var info = entry?.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+        var entry = Assembly.GetEntryAssembly();
+        var info = entry?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         if (!string.IsNullOrEmpty(info))
         {
             // .NET may append "+<sha>" suffix for source-linked builds; strip it.
@@ -213,7 +213,7 @@ public class VersionCheckService : IVersionCheckService
         }
         // Without an informational version, falls back to the first three parts of the assembly
         // version, or to 0.0.0 when there is no entry assembly.
-        var assemblyVersion = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version;
+        var assemblyVersion = entry?.GetName().Version;
         return assemblyVersion is null ? "0.0.0" : $"{assemblyVersion.Major}.{assemblyVersion.Minor}.{assemblyVersion.Build}";
     }
 
